@@ -600,6 +600,9 @@ namespace FingerPrintBridge
                     {
                         // Copy the raw image data to the bitmap
                         int srcStride = width;
+                        // The pixels are the last width x height bytes. An ANSI 381 record puts its
+                        // 50-byte header before them, and raw pixels alone start at 0.
+                        int srcOffset = imageSize - width * height;
                         // GDI+ pads each bitmap row to a multiple of 4 bytes. For example, width
                         // 357 gives stride 360, so rows are copied one at a time rather than as
                         // one block.
@@ -610,7 +613,7 @@ namespace FingerPrintBridge
                             IntPtr dst = new IntPtr(bitmapData.Scan0.ToInt64() + y * dstStride);
                             // The source rows are unpadded, at width bytes each. Copying Math.Min
                             // of the two strides keeps each row inside both buffers.
-                            Marshal.Copy(imageData, y * srcStride, dst, Math.Min(srcStride, dstStride));
+                            Marshal.Copy(imageData, srcOffset + y * srcStride, dst, Math.Min(srcStride, dstStride));
                         }
                     }
                     finally
