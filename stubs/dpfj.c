@@ -147,11 +147,12 @@ int dpfj_create_fmd_from_fid(int fid_format, const unsigned char *fid, int fid_s
 /* The number of minutiae in a valid ANSI 378 record, else -1. */
 static int minutiae_count(int format, const unsigned char *fmd, int size, int view_idx)
 {
+    int length;
     if (format != DPFJ_FORMAT_ANSI || fmd == NULL || view_idx != 0 || size < FMD_HEADER_SIZE + 2
         || memcmp(fmd, "FMR\0", 4) != 0 || fmd[24] < 1)
         return -1;
-    if ((int)get_be(fmd + 8, 2) != FMD_HEADER_SIZE + 6 * fmd[29] + 2 || size < FMD_HEADER_SIZE + 6 * fmd[29] + 2)
-        return -1;
+    length = FMD_HEADER_SIZE + 6 * fmd[29] + 2;
+    if ((int)get_be(fmd + 8, 2) != length || size < length) return -1;
     return fmd[29];
 }
 
