@@ -222,10 +222,10 @@ namespace FingerPrintBridge
             {
                 uint devCount = 0;
                 // A count-only query with a null buffer. With at least one device attached the
-                // library answers DPFPDD_E_MORE_DATA, so that code, not SUCCESS, is the expected
-                // result here.
+                // library answers DPFPDD_E_MORE_DATA; with none it answers SUCCESS and a zero
+                // count, which gives an empty list.
                 result = dpfpdd_query_devices(IntPtr.Zero, ref devCount);
-                if (result != DPFPDD_E_MORE_DATA)
+                if (result != DPFPDD_E_MORE_DATA && result != DPFPDD_SUCCESS)
                 {
                     throw new Exception($"Failed to query devices count: {result}");
                 }
@@ -529,7 +529,6 @@ namespace FingerPrintBridge
                 }
 
                 // Allocate buffer for features
-                byte[] featureData = new byte[featureSize];
                 IntPtr pFeatures = Marshal.AllocHGlobal(featureSize);
                 
                 try
@@ -537,13 +536,14 @@ namespace FingerPrintBridge
                     // Extract features
                     result = dpfj_create_fmd_from_fid(DPFJ_FID_ANSI_381_2004, pImageData, imageSize, DPFJ_FMD_ANSI_378_2004, pFeatures, ref featureSize);
                     // featureSize is ref, so after success it holds the bytes actually written.
-                    // That value drives the copy that follows.
+                    // That value sizes the managed array and drives the copy that follows.
                     if (result != DPFJ_SUCCESS)
                     {
                         throw new Exception($"Failed to extract features: {result}");
                     }
 
                     // Copy features data to managed array - use featureSize directly
+                    byte[] featureData = new byte[featureSize];
                     Marshal.Copy(pFeatures, featureData, 0, featureSize);
                     return featureData;
                 }

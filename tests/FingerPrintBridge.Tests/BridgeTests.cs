@@ -124,11 +124,11 @@ public class BridgeTests
     }
 
     [Fact]
-    public void ListDevices_WithNoReader_Fails()
+    public void ListDevices_WithNoReader_ListsNone()
     {
         var (exitCode, json) = RunJson(null, null, "--list-devices");
-        Assert.Equal(1, exitCode);
-        Assert.False(json.GetProperty("success").GetBoolean());
+        Assert.Equal(0, exitCode);
+        Assert.True(json.GetProperty("success").GetBoolean());
         Assert.Equal(0, json.GetProperty("devices").GetArrayLength());
     }
 
