@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace FingerPrintBridge
 {
@@ -622,7 +621,7 @@ namespace FingerPrintBridge
                     }
                     
                     // Save the bitmap as PNG to a memory stream
-                    using (var stream = new System.IO.MemoryStream())
+                    using (var stream = new MemoryStream())
                     {
                         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                         return "data:image/png;base64," + Convert.ToBase64String(stream.ToArray());
