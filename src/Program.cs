@@ -689,8 +689,7 @@ namespace FingerPrintBridge
                 try
                 {
                     string candidateId = candidate.Key;
-                    string candidateBase64 = candidate.Value;
-                    byte[] candidateFeatures = Convert.FromBase64String(candidateBase64);
+                    byte[] candidateFeatures = Convert.FromBase64String(candidate.Value);
 
                     int score = CompareFingerprints(probeFeatures, candidateFeatures);
 
